@@ -1,0 +1,15 @@
+using Android.App;
+using Android.Content.PM;
+using Android.OS;
+
+namespace SolteDex
+{
+    /// <summary>
+    /// Listing these configuration changes keeps Android from recreating the activity on rotation
+    /// or theme change; MAUI handles the resize instead.
+    /// </summary>
+    [Activity(Theme = "@style/Maui.SplashTheme", MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize | ConfigChanges.Density)]
+    public class MainActivity : MauiAppCompatActivity
+    {
+    }
+}

@@ -1,0 +1,57 @@
+namespace PridaRen
+{
+    /// <summary>
+    /// Basic Exchage TCP/IP Message Structure
+    /// </summary>
+    public class SQ_Error : EventArgs
+    {
+        /// <summary>
+        /// Standard TCP/IP message
+        /// </summary>
+        public string Message;
+        /// <summary>
+        /// Erreur number
+        /// </summary>
+        public int Number;
+        /// <summary>
+        /// Additional parameter
+        /// </summary>
+        public string Info;
+        /// <summary>
+        /// SQ Error
+        /// </summary>
+        /// <param name="message">message</param>
+        /// <param name="number">Erreur number</param>
+        /// <param name="info">Info additionnelle</param>
+        public SQ_Error(string message, int number = 0, string info = "")
+        {
+            Message = message;
+            Number = number;
+            Info = info;
+        }
+    }
+    /// <summary>
+    /// Basic Exchage TCP/IP Message Structure
+    /// </summary>
+    public class SQ_Progression
+    {
+        /// <summary>
+        /// Message renvoyé
+        /// </summary>
+        public string Message;
+        /// <summary>
+        /// Pourcentage progression
+        /// </summary>
+        public float Progression;
+        /// <summary>
+        /// SQ Progression
+        /// </summary>
+        /// <param name="message">Message à renvoyer</param>
+        /// <param name="progression">Pourcentage progression</param>
+        public SQ_Progression(string message, float progression)
+        {
+            Message = message;
+            Progression = progression;
+        }
+    }
+}
