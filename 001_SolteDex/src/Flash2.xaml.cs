@@ -158,7 +158,7 @@ namespace SolteDex
             Entry et = landevikEntry.Entry;
             GF.StopEvt = true;
             if (et.Keyboard == Keyboard.Numeric)
-                if (!et.Text.IsNumeric())
+                if (!General.IsNumeric(et.Text))
                 {
                     lM.Text = "ERR:Vous devez saisir une valeur numérique";
                     lM.TextColor = Colors.Red;
@@ -277,7 +277,7 @@ namespace SolteDex
                 if (photo != null)
                 {
                     stream = await photo.OpenReadAsync();
-                    IImage p = PlatformImage.FromStream(stream);
+                    Microsoft.Maui.Graphics.IImage p = PlatformImage.FromStream(stream);
                     if (p != null)
                     {
                         string sResize = CurrentDr["LIBRE_4"].ToString();

@@ -727,7 +727,7 @@ namespace PridaRen
                 DateTime dt = DateTime.Now;
                 int nb;
 
-                PolyData pd = new(server, database, "sa", password);
+                PolyData pd = new(server, database, "sa", password, false);
                 string s = pd.GetParameter("Répertoire Sauvegarde", "") + "\\SAVE.BAK";
                 if (s == "\\SAVE.BAK") return "Répertoire de Sauvegarde non déterminé.";
 

@@ -54,4 +54,38 @@ namespace PridaRen
             Progression = progression;
         }
     }
+    /// <summary>
+    /// Notification de changement reçue de la base de données
+    /// </summary>
+    public delegate void SQLNotification();
+    /// <summary>
+    /// Erreur remontée par PolyData
+    /// </summary>
+    public class PolyDataWarning : EventArgs
+    {
+        /// <summary>
+        /// Message d'erreur
+        /// </summary>
+        public string Message;
+        /// <summary>
+        /// Titre de l'erreur
+        /// </summary>
+        public string Title;
+        /// <summary>
+        /// Requête en cause
+        /// </summary>
+        public string Sql;
+        /// <summary>
+        /// PolyData Warning
+        /// </summary>
+        /// <param name="message">Message d'erreur</param>
+        /// <param name="title">Titre de l'erreur</param>
+        /// <param name="sql">Requête en cause</param>
+        public PolyDataWarning(string message, string title, string sql)
+        {
+            Message = message;
+            Title = title;
+            Sql = sql;
+        }
+    }
 }
