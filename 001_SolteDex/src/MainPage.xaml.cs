@@ -37,7 +37,7 @@ public partial class MainPage : ContentPage
 		// unset for the connection dialog.
 		if (s == "")
 		{
-			LblServer.Text += "\r\nVous devez configurer votre connexion en cliquant sur l'icône à gauche de l'écran";
+			LblServer.Text = "\r\nVous devez configurer votre connexion en cliquant sur l'icône à gauche de l'écran";
 			LblServer.TextColor = Colors.Red;
 			GF.Pold = new PolyData();
 		}

@@ -10,9 +10,10 @@ public sealed class Phone : IDisposable
 
     readonly string preferences = Path.GetTempFileName();
 
-    public Phone(bool connected = false)
+    /// <summary>A phone whose saved connection is the key for the web service stand-in, or none.</summary>
+    public Phone(string? key = null)
     {
-        File.WriteAllText(preferences, connected ? $"{{\"Ws\":\"{Url}\u00D0{Key}\"}}" : "{}");
+        File.WriteAllText(preferences, key == null ? "{}" : $"{{\"Ws\":\"{Url}\u00D0{key}\"}}");
     }
 
     public string Preferences => File.ReadAllText(preferences);
