@@ -31,6 +31,7 @@ namespace SolteDex
                     }
                 }
             }
+            ViewHelp = Preferences.Get("Flash_ViewHelp", true);
             PicFlash.SelectedItem = Preferences.Get("Flash_Procedure", "");
         }
 
@@ -140,6 +141,7 @@ namespace SolteDex
                         if (!first)
                         {
                             entry.Entry.Focus();
+                            CurrentDr = dr;
                             LoadList(entry);
                             first = true;
                         }
@@ -252,6 +254,7 @@ namespace SolteDex
                         if (!first)
                         {
                             entry.Entry.Focus();
+                            CurrentDr = dr1;
                             first = true;
                         }
                     }
@@ -277,7 +280,10 @@ namespace SolteDex
                 if (photo != null)
                 {
                     stream = await photo.OpenReadAsync();
-                    Microsoft.Maui.Graphics.IImage p = PlatformImage.FromStream(stream);
+                    // PlatformImage reads its stream to the end: it gets a copy of the photo's bytes.
+                    byte[] photoBytes = General.GetBytesFromStream(stream);
+                    stream = new MemoryStream(photoBytes);
+                    Microsoft.Maui.Graphics.IImage p = PlatformImage.FromStream(new MemoryStream(photoBytes));
                     if (p != null)
                     {
                         string sResize = CurrentDr["LIBRE_4"].ToString();

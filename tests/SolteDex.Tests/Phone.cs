@@ -35,7 +35,7 @@ public sealed class Phone : IDisposable
         phone.StandardInput.WriteLine("quit");
         string output = phone.StandardOutput.ReadToEnd();
         phone.WaitForExit();
-        return output.Split("\n---\n", StringSplitOptions.RemoveEmptyEntries).ToList();
+        return output.Split("\n---\n", StringSplitOptions.RemoveEmptyEntries).Select(s => s + "\n").ToList();
     }
 
     public void Dispose() => File.Delete(preferences);
