@@ -49,7 +49,7 @@ namespace PridaRen
             XmlElement? elt = null;
             try
             {
-                elt = config?.ChildNodes[0]?.SelectSingleNode(path) as XmlElement;
+                elt = config?.ChildNodes[0]?.SelectSingleNode(path.TrimStart('/')) as XmlElement;
             }
             catch { }
 

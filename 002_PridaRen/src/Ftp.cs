@@ -22,7 +22,7 @@ namespace PridaRen
                 FtpClient FTPDireForwardContent = GetNewFtpClient(ftp, user, password);
                 FTPDireForwardContent.Connect();
 
-                foreach (FtpListItem f in FTPDireForwardContent.GetListing($"{ftp[(ftp.IndexOf("/") + 1)..]}/"))
+                foreach (FtpListItem f in FTPDireForwardContent.GetListing($"{ftp[(ftp.IndexOf("/") + 1)..ftp.LastIndexOf("/")]}/"))
                 {
                     // The extension match ignores case, and "*" matches every entry.
                     if (f.Name.EndsWith(searchextension, System.StringComparison.OrdinalIgnoreCase) || searchextension == "*")
@@ -34,9 +34,9 @@ namespace PridaRen
                 }
 
                 FTPDireForwardContent.Disconnect();
-                // Removes the trailing newline; the two characters removed assume a CRLF newline.
+                // Removes the trailing newline.
                 if (ret.Length > 0)
-                    ret = ret[0..(ret.Length - 2)];
+                    ret = ret[0..(ret.Length - System.Environment.NewLine.Length)];
                 return ret;
             }
             catch

@@ -238,7 +238,9 @@ namespace PridaRen
             if (search.Contains(';'))
                 forma = search.Split(";")[1];
             bool endCot = name.EndsWith("$");
+            if (endCot) name = name[..^1];
             string value = search;
+            string list = "";
             foreach (DataRow dr in drs)
             {
                 if ((dr.Table.TableName == fieldname || fieldname == "") && dr.Table.Columns.Contains(name))
@@ -276,7 +278,7 @@ namespace PridaRen
                         }
                         if (endCot)
                         {
-                            value += "','";
+                            value = list += value + "','";
                             continue;
                         }
                         break;
@@ -294,7 +296,7 @@ namespace PridaRen
         public static string NumberWithoutRightZero(string value)
         {
             string last;
-            while (value.EndsWith("0"))
+            while (value.EndsWith("0") && (value.Contains('.') || value.Contains(',')))
             {
                 last = value;
                 value = last[..^1];
@@ -474,7 +476,7 @@ namespace PridaRen
                 {
                     colorname = colorname.Split(";")[0];
                 }
-                if (IsNumeric(colorname)) return Color.FromArgb(int.Parse(colorname));
+                if (int.TryParse(colorname, out int argb)) return Color.FromArgb(argb);
 
                 colorname = colorname.Replace(",", ".");
                 if (colorname.Contains('.'))
@@ -536,7 +538,7 @@ namespace PridaRen
         /// <returns>Vrai si mot correspondant</returns>
         public static bool IsFalse(string cond)
         {
-            return (cond ?? "") != "" && "''FALSE'NOT TRUE'0'NOT 1'FAUX'NOT VRAI'NO'NOT YES,'NULL'".Contains("'" + cond?.ToUpper() + "'");
+            return (cond ?? "") != "" && "''FALSE'NOT TRUE'0'NOT 1'FAUX'NOT VRAI'NO'NOT YES'NULL'".Contains("'" + cond?.ToUpper() + "'");
         }
         /// <summary>
         /// Retourne le texte de l'innertext d'un document Html décode avec retour à la ligne

@@ -126,8 +126,8 @@ namespace PridaRen
             Server = cnx.DataSource.ToUpper();
             Database = cnx.Database.ToUpper();
             cnx.Close();
-            WinCnx = ConnectionString.Contains("integratedsecurity=sspi") | 
-                     ConnectionString.Contains("trusted_connection=true;");
+            WinCnx = ConnectionString.ToLower().Replace(" ", "").Contains("integratedsecurity=sspi") | 
+                     ConnectionString.ToLower().Replace(" ", "").Contains("trusted_connection=true;");
 
             SetUserAndGroup();
             if (Database.StartsWith("SQPX_")) TestKey();

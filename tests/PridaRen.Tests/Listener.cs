@@ -12,6 +12,7 @@ sealed class Listener : IDisposable
     public byte[] Body = "réponse"u8.ToArray();
     public string? LastBody;
     public string? LastAuthorization;
+    public string? LastUrl;
 
     public Listener()
     {
@@ -38,6 +39,7 @@ sealed class Listener : IDisposable
             try { context = await http.GetContextAsync(); }
             catch { return; }
             LastAuthorization = context.Request.Headers["Authorization"];
+            LastUrl = context.Request.RawUrl;
             LastBody = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
             context.Response.StatusCode = Status;
             await context.Response.OutputStream.WriteAsync(Body);
