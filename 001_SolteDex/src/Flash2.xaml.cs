@@ -294,12 +294,14 @@ namespace SolteDex
                                 stream = p.Downsize(iResize).AsStream(Microsoft.Maui.Graphics.ImageFormat.Jpeg, 0.5f);
                             }
                         }
-                        img.Source = ImageSource.FromStream(() => stream);
                         if (stream!=null)
                         {
                             byte[] fileBytes = new byte[stream.Length];
                             stream.Read(fileBytes, 0, fileBytes.Length);
                             img.Tag[1]= Convert.ToBase64String(fileBytes);
+                            // The stream factory may be called more than once, so each call wraps the
+                            // photo's bytes in a new stream.
+                            img.Source = ImageSource.FromStream(() => new MemoryStream(fileBytes));
                         }
                         else
                         {

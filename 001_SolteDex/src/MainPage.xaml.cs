@@ -74,10 +74,10 @@ public partial class MainPage : ContentPage
 		{
 			if (e.SelectedItemIndex == 0)
 				await Navigation.PushModalAsync(Flash2 ??= new Flash2());
-			// Clearing the selection lets the same row be chosen again; this re-raises
-			// ItemSelected with a null item, which takes no action here.
-			Lv.SelectedItem = null;
 		}
+		// Clearing the selection lets the same row be chosen again; this re-raises
+		// ItemSelected with a null item, which takes no action here.
+		Lv.SelectedItem = null;
 	}
 
 }

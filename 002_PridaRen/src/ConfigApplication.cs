@@ -78,7 +78,7 @@ namespace PridaRen
             if (username == "") return;
 
             string sql = "SELECT UTILISATEUR FROM POLYCONFIG3 WHERE UTILISATEUR = '" + username.Replace("'", "''") + "' AND PARAMETRE = 'General'";
-            if (General.Pold.GetDataScalar(sql) == DBNull.Value)
+            if (General.Pold.GetDataScalar(sql) == null)
                 sql = $"INSERT POLYCONFIG3(UTILISATEUR, PARAMETRE, XML) SELECT '{username.Replace("'", "''")}','General','{config.InnerXml.Replace("'", "''")}'";
             else
                 sql = $"UPDATE POLYCONFIG3 SET XML = '{config.InnerXml.Replace("'", "''")}' WHERE UTILISATEUR = '{username.Replace("'", "''")}' AND PARAMETRE = 'General'";

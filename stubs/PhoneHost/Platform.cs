@@ -150,7 +150,8 @@ class Handler(IMauiContext context) : IElementHandler
     public void DisconnectHandler() { }
 }
 
-/// <summary>What the phone's system does for the app: open a file it was handed, and move the cursor.</summary>
+/// <summary>What the phone's system does for the app: open a file it was handed, move the cursor, and
+/// answer permission checks and requests as a user who allows them.</summary>
 static class PhoneSystem
 {
     public static VisualElement? Focused;
@@ -160,6 +161,14 @@ static class PhoneSystem
         Harmony harmony = new("PhoneHost");
         harmony.Patch(AccessTools.Method(typeof(FileBase), "PlatformOpenReadAsync"), new HarmonyMethod(typeof(PhoneSystem), nameof(OpenRead)));
         harmony.Patch(AccessTools.Method(typeof(VisualElement), nameof(VisualElement.Focus)), new HarmonyMethod(typeof(PhoneSystem), nameof(Focus)));
+        foreach (string ask in new[] { "CheckStatusAsync", "RequestAsync" })
+            harmony.Patch(AccessTools.Method(typeof(Permissions.BasePlatformPermission), ask), new HarmonyMethod(typeof(PhoneSystem), nameof(Granted)));
+    }
+
+    static bool Granted(ref Task<PermissionStatus> __result)
+    {
+        __result = Task.FromResult(PermissionStatus.Granted);
+        return false;
     }
 
     static bool OpenRead(FileBase __instance, ref Task<Stream> __result)

@@ -112,7 +112,16 @@ static string Colour(Color? colour) => colour == null ? ""
 static string Keyboard(Keyboard keyboard) => keyboard == Microsoft.Maui.Keyboard.Default ? ""
     : " {" + typeof(Keyboard).GetProperties().FirstOrDefault(p => p.PropertyType == typeof(Keyboard) && p.GetValue(null) == keyboard)?.Name + "}";
 
-static string Source(ImageSource? source) => source is FileImageSource file ? file.File : source == null ? "" : "photo";
+// An image file's name, or what the phone would load from a stream source: the bytes it yields.
+static string Source(ImageSource? source) => source is StreamImageSource photo ? $"photo {Bytes(photo)} bytes" : (source as FileImageSource)?.File ?? "";
+
+static long Bytes(StreamImageSource source)
+{
+    using Stream? stream = source.Stream(CancellationToken.None).Result;
+    using MemoryStream bytes = new();
+    stream?.CopyTo(bytes);
+    return bytes.Length;
+}
 
 // Each row of a list, drawn from the list's item template: the texts of its labels.
 static IEnumerable<(object Item, List<string> Texts)> Rows(Element list)

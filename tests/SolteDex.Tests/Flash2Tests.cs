@@ -91,7 +91,7 @@ public class Flash2Tests
         var screens = phone.Run(Open, "pick 3 Reception Colis", "type 5 COL7", "enter 5", "photo " + photo, "tap2 6");
         string md5 = Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(photo)));
         Assert.Contains($"OK:Colis COL7 reçu, photo {md5} [Green]\n", screens[6]);
-        Assert.Contains("[6] Image photo (double tap)", screens[6]);
+        Assert.Contains($"[6] Image photo {new FileInfo(photo).Length} bytes (double tap)", screens[6]);
     }
 
     [Fact]

@@ -14,12 +14,12 @@ public class MainPageTests
         Assert.Contains("\n" + status + "\n", phone.Run()[0]);
     }
 
-    [Theory]
-    [InlineData("mauvaise-clé", "--- MainPage ---")]
-    [InlineData(Phone.Key, "--- Flash2 ---")]
-    public void TheScanRowOpensTheProceduresOnlyWhenConnected(string key, string page)
+    [Fact]
+    public void TheScanRowOpensTheProceduresOnlyWhenConnected()
     {
-        using Phone phone = new(key);
-        Assert.Contains(page, phone.Run("pick 2 Scan")[1]);
+        using Phone phone = new();
+        var screens = phone.Run("pick 2 Scan", "tap 1", "type 1 " + Phone.Url, "type 2 " + Phone.Key, "tap 3", "pick 2 Scan");
+        Assert.Contains("--- MainPage ---", screens[1]);
+        Assert.Contains("--- Flash2 ---", screens[6]);
     }
 }
