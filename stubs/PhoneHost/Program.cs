@@ -118,9 +118,7 @@ static string Source(ImageSource? source) => source is StreamImageSource photo ?
 static long Bytes(StreamImageSource source)
 {
     using Stream? stream = source.Stream(CancellationToken.None).Result;
-    using MemoryStream bytes = new();
-    stream?.CopyTo(bytes);
-    return bytes.Length;
+    return stream == null ? 0 : PridaRen.General.GetBytesFromStream(stream).Length;
 }
 
 // Each row of a list, drawn from the list's item template: the texts of its labels.

@@ -89,9 +89,9 @@ public class Flash2Tests
         using Phone phone = new(Phone.Key);
         string photo = Path.Combine(AppContext.BaseDirectory, "photo.jpg");
         var screens = phone.Run(Open, "pick 3 Reception Colis", "type 5 COL7", "enter 5", "photo " + photo, "tap2 6");
-        string md5 = Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(photo)));
-        Assert.Contains($"OK:Colis COL7 reçu, photo {md5} [Green]\n", screens[6]);
-        Assert.Contains($"[6] Image photo {new FileInfo(photo).Length} bytes (double tap)", screens[6]);
+        byte[] bytes = File.ReadAllBytes(photo);
+        Assert.Contains($"OK:Colis COL7 reçu, photo {Convert.ToHexStringLower(MD5.HashData(bytes))} [Green]\n", screens[6]);
+        Assert.Contains($"[6] Image photo {bytes.Length} bytes (double tap)", screens[6]);
     }
 
     [Fact]
