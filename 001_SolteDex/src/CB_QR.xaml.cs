@@ -46,6 +46,8 @@ public partial class CB_QR : ContentPage
 
         cb.BarcodesDetected += (sender, e) =>
         {
+            // A later detection leaves the collected values alone while the subscriber reads them.
+            if (CbC.Task.IsCompleted) return;
             try
             {
                 // On a trouvé des codes bar
@@ -53,8 +55,6 @@ public partial class CB_QR : ContentPage
                 {
                     result.Add(Cb.Value);
                 }
-                // A later detection makes SetResult throw; the empty catch absorbs it, so the
-                // await below resumes only once.
                 CbC.SetResult("");
             }
             catch { }
@@ -73,7 +73,11 @@ public partial class CB_QR : ContentPage
             // Closing happens after the subscriber has run on the collected values.
             Navigation.PopModalAsync();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            LblResult.Text = ex.Message;
+            Ai.IsRunning = false;
+        }
     }
 
     private void BtnCancel_Clicked(object sender, EventArgs e)

@@ -73,6 +73,7 @@ public partial class Connexion : ContentPage
                 if(res.StartsWith("SolteDex_API"))
                 {
                     string[]? Data = res.Split(";");
+                    if (Data.Length < 3) continue;
                     entUrl.Text = Data[1];
                     entKey.Text = Data[2];
                     break;

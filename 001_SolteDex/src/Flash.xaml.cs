@@ -196,9 +196,9 @@ public partial class Flash : ContentPage
             }
         }
 
-        foreach (DataRow DR in DT.Select("BOOL_1 = 1"))
+        foreach (DataRow DR in DT?.Select("BOOL_1 = 1") ?? Array.Empty<DataRow>())
         {
-            FlashEntry Ent = (FlashEntry)DR["__object__"];
+            if (DR["__object__"] is not FlashEntry Ent) continue;
             GF.StopEvt = true;
             Ent.Text = Preferences.Get($"Flash_{DR["SYS_LISTE"]}_{DR["VALEUR"]}",null); 
             GF.StopEvt = false;
@@ -280,8 +280,8 @@ public partial class Flash : ContentPage
             bool Focus = false;
             foreach (DataRow DRT in DR.Table.Rows)
             {
-                Ent = (FlashEntry)DRT["__object__"];
-                SQLF += $"{DRT["VALEUR"]} = '{(Ent.Text ?? "").Replace("'", "''")}', ";
+                Ent = DRT["__object__"] as FlashEntry;
+                SQLF += $"{DRT["VALEUR"]} = '{(Ent?.Text ?? "").Replace("'", "''")}', ";
             }
 
             LblResult.Text =(string) GF.Pold.GetDataScalar(SQLF.Substring(0, SQLF.Length - 2), false, false, 0);
@@ -289,7 +289,8 @@ public partial class Flash : ContentPage
 
             foreach (DataRow DRT in DR.Table.Rows)
             {
-                Ent = (FlashEntry)DRT["__object__"];
+                Ent = DRT["__object__"] as FlashEntry;
+                if (Ent == null) continue;
                 if (!(bool)Isnull(DRT["BOOL_1"],false))
                 {
                     Ent.Text = "";
@@ -306,18 +307,25 @@ public partial class Flash : ContentPage
         ((FlashEntry)sender).Result.IsVisible = (((FlashEntry)sender).Result.Text ?? "") != "";
     }
 
-    private async static void TakePhoto(Image img)
+    private async void TakePhoto(Image img)
     {
-        FileResult Photo = await MediaPicker.Default.CapturePhotoAsync();
-        if(Photo != null) {
-            if (Photo != null)
-            {
-                var Stream=await Photo.OpenReadAsync();
-                Stream stream = Stream;
-                img.Source = ImageSource.FromStream(() => stream);
-                var ImageSourceConverter =new ImageSourceConverter();
+        try
+        {
+            FileResult Photo = await MediaPicker.Default.CapturePhotoAsync();
+            if(Photo != null) {
+                if (Photo != null)
+                {
+                    using var Stream=await Photo.OpenReadAsync();
+                    byte[] bytes = GetBytesFromStream(Stream);
+                    img.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
+                    var ImageSourceConverter =new ImageSourceConverter();
 
+                }
             }
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Séquoia Mobility", ex.Message, "OK");
         }
     }
 }

@@ -55,9 +55,9 @@ namespace SolteDex
                     ent.Entry.Text = Result[0];
                     LandevikEntry_TextCompleted(ent);
                 }
-                catch
+                catch (System.Exception ex)
                 {
-                    ;
+                    DisplayAlert("Séquoia Mobility", ex.Message, "OK");
                 }
             };
             Navigation.PushModalAsync(p);
@@ -282,6 +282,7 @@ namespace SolteDex
                     stream = await photo.OpenReadAsync();
                     // PlatformImage reads its stream to the end: it gets a copy of the photo's bytes.
                     byte[] photoBytes = General.GetBytesFromStream(stream);
+                    stream.Dispose();
                     stream = new MemoryStream(photoBytes);
                     Microsoft.Maui.Graphics.IImage p = PlatformImage.FromStream(new MemoryStream(photoBytes));
                     if (p != null)
@@ -296,8 +297,7 @@ namespace SolteDex
                         }
                         if (stream!=null)
                         {
-                            byte[] fileBytes = new byte[stream.Length];
-                            stream.Read(fileBytes, 0, fileBytes.Length);
+                            byte[] fileBytes = General.GetBytesFromStream(stream);
                             img.Tag[1]= Convert.ToBase64String(fileBytes);
                             // The stream factory may be called more than once, so each call wraps the
                             // photo's bytes in a new stream.

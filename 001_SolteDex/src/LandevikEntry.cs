@@ -148,6 +148,7 @@ namespace SolteDex
             }
             catch
             {
+                EntryIsListSelection = false;
             }
         }
         private void Entry_TextChanged(object? sender, TextChangedEventArgs e)

@@ -17,9 +17,9 @@ namespace PridaRen
             try
             {
                 ftp = GetValidFtpName(ftp);
-                string searchextension = ftp[(ftp.LastIndexOf("/") + 1)..].Split(".")[1];
+                string searchextension = ftp[(ftp.LastIndexOf("/") + 1)..].Split(".")[^1];
                 string ret = "";
-                FtpClient FTPDireForwardContent = GetNewFtpClient(ftp, user, password);
+                using FtpClient FTPDireForwardContent = GetNewFtpClient(ftp, user, password);
                 FTPDireForwardContent.Connect();
 
                 foreach (FtpListItem f in FTPDireForwardContent.GetListing($"{ftp[(ftp.IndexOf("/") + 1)..ftp.LastIndexOf("/")]}/"))
@@ -57,7 +57,7 @@ namespace PridaRen
             try
             {
                 ftp = GetValidFtpName(ftp);
-                FtpClient FTPDireForwardContent = GetNewFtpClient(ftp, user, password);
+                using FtpClient FTPDireForwardContent = GetNewFtpClient(ftp, user, password);
                 FTPDireForwardContent.Connect();
                 // The path after the first slash, relative to the host, is deleted; any exception,
                 // including a failed connection, yields false.

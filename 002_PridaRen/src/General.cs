@@ -60,9 +60,9 @@ namespace PridaRen
         /// </summary>
         private static string qRCodeSite = "";
         /// <summary>
-        /// Clef de cryptage des données
+        /// Clef de cryptage des données (32 caractères), lue dans la variable d'environnement PRIDAREN_CRYPTKEY
         /// </summary>
-        private const string Cryptkey = "CHANGE_ME_32_BYTE_ENCRYPTION_KEY";
+        private static string Cryptkey => Environment.GetEnvironmentVariable("PRIDAREN_CRYPTKEY") ?? "";
         /// <summary>
         /// Clef d'authentification pour les Apis SQUOIA (Commandes Elec, Accompte, Cartes Bancaires, Factures...)
         /// </summary>
@@ -170,7 +170,7 @@ namespace PridaRen
                 if (rstr.Contains(startCar))
                 {
                     // On a un cas imbriqué
-                    vstr = ReplaceAcc(drs, rstr, ref notEmptyAcc, doublecot);
+                    vstr = ReplaceAcc(drs, rstr, ref notEmptyAcc, doublecot, startCar, endCar);
                     text = text.Replace(startCar + rstr + endCar, startCar + vstr + endCar); // Accolade en attente
                     rstr = vstr;
                 }
@@ -672,7 +672,7 @@ namespace PridaRen
                 case "System.Boolean":
                 case "System.Byte":
                 case "System.SByte":
-                    return $" = {Isnull(data, false)}";
+                    return $" = {Convert.ToInt32(Isnull(data, 0))}";
                 case "System.Short":
                 case "System.Int32":
                 case "System.Int64":
@@ -682,12 +682,12 @@ namespace PridaRen
                 case "System.Uint32":
                 case "System.Uint64":
                 case "System.Decimal":
-                    return $" = {data}";
+                    return $" = {Convert.ToString(Isnull(data, 0), CultureInfo.InvariantCulture)}";
                 case "System.Byte[]":
                     // pour l'instant valeur par défaut
                     return data;
                 default:
-                    return $"{(withLike ? "LIKE " : " = ")}'{(data == DBNull.Value ? "" : data.ToString() ?? "").Replace("'", "''")}{(withLike ? "%" : "")}'";
+                    return $"{(withLike ? "LIKE " : " = ")}'{(Isnull(data, "").ToString() ?? "").Replace("'", "''")}{(withLike ? "%" : "")}'";
             }
         }
         /// <summary>
@@ -741,7 +741,7 @@ namespace PridaRen
                 if (nb == -2) return "Erreur dans la restauration";
                 TimeSpan ts = DateTime.Now - dt;
 
-                return $"Traitement réussi avec succès en {ts.Seconds} secondes.\r\nVous pouvez vous reconnecter sous la base {database}_COPIE";
+                return $"Traitement réussi avec succès en {(int)ts.TotalSeconds} secondes.\r\nVous pouvez vous reconnecter sous la base {database}_COPIE";
             }
             catch (Exception ex)
             {
@@ -755,7 +755,7 @@ namespace PridaRen
         /// <returns>Vrai si ok</returns>
         public static bool Ping(string adresseIP)
         {
-            Ping pingSender = new();
+            using Ping pingSender = new();
             return (pingSender.Send(adresseIP, 1000).Status == IPStatus.Success);
         }
         /// <summary>
@@ -768,7 +768,7 @@ namespace PridaRen
         {
             try
             {
-                System.Net.Sockets.TcpClient client = new()
+                using System.Net.Sockets.TcpClient client = new()
                 {
                     ReceiveTimeout = 500,
                     SendTimeout = 500

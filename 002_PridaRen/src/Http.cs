@@ -46,8 +46,8 @@ namespace PridaRen
         /// <returns></returns>
         public static string HttpPost(string url, string data, string AccessToken)
         {
-            // Blocks on the async post and returns either the response body or the message of a
-            // request exception.
+            // Blocks on the async post and returns either the response body or "ERR:" and the message
+            // of a request exception.
             Task<string> HttpResponse = HttpPostString(url, data, AccessToken);
             return HttpResponse.Result;
         }
@@ -67,7 +67,7 @@ namespace PridaRen
             {
                 // A separate client is built per call so the authorization header stays per
                 // request and is not set on the shared static client.
-                System.Net.Http.HttpClient hc = new System.Net.Http.HttpClient();
+                using System.Net.Http.HttpClient hc = new System.Net.Http.HttpClient();
                 hc.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Sq", AccessToken);
                 // GetStringAsync throws on a non-success status, so any HTTP error status ends up
                 // as null through the catch below.
@@ -128,20 +128,20 @@ namespace PridaRen
             try
             {
                 var sc = new System.Net.Http.StringContent(content, Encoding.UTF8, "application/json");
-                System.Net.Http.HttpClient hc = new System.Net.Http.HttpClient();
+                using System.Net.Http.HttpClient hc = new System.Net.Http.HttpClient();
                 hc.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Sq", AccessToken);
-                // No ConfigureAwait here, unlike the other calls, so continuations resume on the
-                // captured context.
-                var r = await hc.PostAsync(url, sc);
+                // The continuations don't need the caller's context, so a caller blocking on the
+                // result (HttpPost) can't deadlock.
+                using var r = await hc.PostAsync(url, sc).ConfigureAwait(false);
                 // The body is returned whatever the status code, so an error response reads like a
                 // normal reply.
-                return await r.Content.ReadAsStringAsync();
+                return await r.Content.ReadAsStringAsync().ConfigureAwait(false);
             }
             catch (System.Net.Http.HttpRequestException e)
             {
-                // Only request exceptions are caught; other failures, such as a null url,
-                // propagate to the caller.
-                return e.Message;
+                // Only request exceptions are caught, and reported as "ERR:" text as CallApi does;
+                // other failures, such as a null url, propagate to the caller.
+                return "ERR:" + e.Message;
             }
         }
 
@@ -213,11 +213,10 @@ namespace PridaRen
                 // never replaced by the encrypted connection string.
                 if (!keyValues.ContainsKey("key"))
                     keyValues.Add("key", General.Crypt(connectionString));
-                // The timeout is truncated to whole seconds: 5000 gives 5 s, 1500 gives 1 s, and
-                // anything under 1000 gives zero, which makes the client throw.
-                System.Net.Http.HttpClient client = new System.Net.Http.HttpClient()
+                // The timeout is in milliseconds; zero means no limit.
+                using System.Net.Http.HttpClient client = new System.Net.Http.HttpClient()
                 {
-                    Timeout = new System.TimeSpan(0, 0, timeOut / 1000) //millisecondes
+                    Timeout = timeOut > 0 ? System.TimeSpan.FromMilliseconds(timeOut) : System.Threading.Timeout.InfiniteTimeSpan
                 };
                 var content = new System.Net.Http.FormUrlEncodedContent(keyValues);
                 var rp = await client.PostAsync(apiUrl, content).ConfigureAwait(false);

@@ -163,7 +163,7 @@ namespace PridaRen
             try
             {
                 SqlDependency.Start(ConnectionString);
-                SqlConnection cnx = new(ConnectionString);
+                using SqlConnection cnx = new(ConnectionString);
                 SqlCommand cmd = new(@"SELECT MESSAGE FROM dbo.MESSAGE", cnx);
                 cnx.Open();
                 SqlDependency sqldep = new(cmd);
@@ -414,25 +414,27 @@ namespace PridaRen
             if (dr.RowState == DataRowState.Deleted)
             {
                 /// Routeur Corbeille
-                if (TableMain.TableName == "ET_GLOBAL" && (string)dr["TYPE", DataRowVersion.Original]! != "Corbeille" &&
-                    TableMain.Columns.Contains("TYPE") && TableMain.Columns.Contains("TYPE_CORBEILLE"))
+                if (TableMain.TableName == "ET_GLOBAL" && dt.Columns.Contains("TYPE") &&
+                    TableMain.Columns.Contains("TYPE") && TableMain.Columns.Contains("TYPE_CORBEILLE") &&
+                    (string)General.Isnull(dr["TYPE", DataRowVersion.Original], "") != "Corbeille")
                 {
                     string t = (string?)General.Isnull(dr["TYPE", DataRowVersion.Original], "") ?? "";
-                    if (!((bool?)GetDataScalar(
-                        $"SELECT ISNULL(STOP_CORBEILLE, 0) FROM FLUX_TYPE WHERE FLUX_TYPE = '{t.Replace("'", "''")}'") ?? false))
+                    if (!((GetDataScalar(
+                        $"SELECT ISNULL(STOP_CORBEILLE, 0) FROM FLUX_TYPE WHERE FLUX_TYPE = '{t.Replace("'", "''")}'") as bool?) ?? false))
                     {
-                        if (((int?)GetDataScalar(
-                                $"SELECT COUNT(*) FROM ET_GLOBAL E INNER JOIN LG_GLOBALE L ON E.ID = L.ID_ET INNER JOIN LG_GLOBALE LL ON L.PREDECESSEUR = LL.ID WHERE E.ID = '{dr["ID", DataRowVersion.Original].ToString()?.Replace("'", "''")}'") ?? 0) == 0 &&
-                            ((int?)GetDataScalar(
-                                $"SELECT COUNT(*) FROM ET_GLOBAL E INNER JOIN LG_GLOBALE L ON E.ID = L.ID_ET INNER JOIN LG_GLOBALE LL ON L.ID = LL.PREDECESSEUR WHERE E.ID = '{dr["ID", DataRowVersion.Original].ToString()?.Replace("'", "''")}'") ?? 0) == 0 &&
-                            ((int?)GetDataScalar(
-                                $"SELECT COUNT(*) FROM ET_GLOBAL E INNER JOIN ET_GLOBAL EE ON E.REF_INTERNE = EE.REF_DEPART WHERE E.ID = '{dr["ID", DataRowVersion.Original].ToString()?.Replace("'", "''")}'") ?? 0) == 0)
+                        if (((GetDataScalar(
+                                $"SELECT COUNT(*) FROM ET_GLOBAL E INNER JOIN LG_GLOBALE L ON E.ID = L.ID_ET INNER JOIN LG_GLOBALE LL ON L.PREDECESSEUR = LL.ID WHERE E.ID = '{dr["ID", DataRowVersion.Original].ToString()?.Replace("'", "''")}'") as int?) ?? 0) == 0 &&
+                            ((GetDataScalar(
+                                $"SELECT COUNT(*) FROM ET_GLOBAL E INNER JOIN LG_GLOBALE L ON E.ID = L.ID_ET INNER JOIN LG_GLOBALE LL ON L.ID = LL.PREDECESSEUR WHERE E.ID = '{dr["ID", DataRowVersion.Original].ToString()?.Replace("'", "''")}'") as int?) ?? 0) == 0 &&
+                            ((GetDataScalar(
+                                $"SELECT COUNT(*) FROM ET_GLOBAL E INNER JOIN ET_GLOBAL EE ON E.REF_INTERNE = EE.REF_DEPART WHERE E.ID = '{dr["ID", DataRowVersion.Original].ToString()?.Replace("'", "''")}'") as int?) ?? 0) == 0)
                         {
                             dr.RejectChanges();
                             ExecuteQuery(
                                 $"UPDATE ET_GLOBAL SET REF_INTERNE = '_' + REF_INTERNE WHERE REF_INTERNE LIKE '%{dr["REF_INTERNE"].ToString()?.Replace("'", "''")}' AND TYPE = 'Corbeille'");
-                            ExecuteQuery(
-                                $"UPDATE ET_GLOBAL SET TYPE = 'Corbeille', REF_INTERNE = '_' + REF_INTERNE, TYPE_CORBEILLE = '{((string)dr["TYPE"]).Replace("'", "''")}' WHERE ID = '{dr["ID"].ToString()?.Replace("'", "''")}'");
+                            if (ExecuteQuery(
+                                $"UPDATE ET_GLOBAL SET TYPE = 'Corbeille', REF_INTERNE = '_' + REF_INTERNE, TYPE_CORBEILLE = '{((string)General.Isnull(dr["TYPE"], "")).Replace("'", "''")}' WHERE ID = '{dr["ID"].ToString()?.Replace("'", "''")}'") == -2)
+                                return SaveResponse.SQLError;
                             dr["TYPE"] = "Corbeille";
                             dr["REF_INTERNE"] = $"_{dr["REF_INTERNE"]}";
                             OnWarning("Votre document a été mis dans la corbeille, menu Historique.", "", false);
@@ -517,9 +519,10 @@ namespace PridaRen
             }
             string sql;
 
-            if (dr.RowState == DataRowState.Added) sql = sqlI[..^1] + ")" + sqlU[..^1];
+            if (dr.RowState == DataRowState.Added) sql = sqlI[..^1] + ")" + sqlU[..^1] + (FieldAuto != "" ? "; SELECT SCOPE_IDENTITY()" : "");
             else
             {
+                if (sqlU.EndsWith(" SET ")) return SaveResponse.UnChanged;
                 string wk = GetPrimaryWhere(dr);
                 if (wk == "")
                 {
@@ -531,13 +534,13 @@ namespace PridaRen
 
             /// retry we are in a loop
             cmd.CommandText = sql;
-            cnx.Open();
             nbRetry = 0;
             while (true)
             {
                 try
                 {
-                    cmd.ExecuteNonQuery();
+                    cnx.Open();
+                    object? id = cmd.ExecuteScalar();
                     cnx.Close();
                     if (FieldAuto != "" && dr.RowState == DataRowState.Added)
                     {
@@ -548,7 +551,7 @@ namespace PridaRen
                             {
                                 dc.AutoIncrement = false;
                                 dc.ReadOnly = false;
-                                dr[dc.ColumnName] = GetDataScalar("SELECT IDENT_CURRENT('" + dr.Table.TableName.Replace("'", "''") + "')");
+                                dr[dc.ColumnName] = id;
                                 dc.AutoIncrement = true;
                                 dc.ReadOnly = true;
                             }
@@ -562,6 +565,7 @@ namespace PridaRen
                     string MsgErr = Err.Message.Replace("La transaction s'est terminée dans le déclencheur. Le traitement a été abandonné.", "");
                     if ((Err.Number == 3609 | Err.Number == 1205) && nbRetry++ < 5)
                     {
+                        cnx.Close();
                         Thread.Sleep(1000);
                         continue;
                     }
@@ -685,7 +689,7 @@ namespace PridaRen
                 {
                     dc.ReadOnly = false;
                     Name = Name[9..];
-                    FillPolyDataCumul(dt, Name[(Name.StartsWith("cumul_") ? 6 : 7)..], Name, !Name.StartsWith("cumul_"));
+                    FillPolyDataCumul(dt, Name[(Name.StartsWith("cumul_") ? 6 : 7)..], dc.ColumnName, !Name.StartsWith("cumul_"));
                     dc.ReadOnly = true;
                 }
             }
@@ -703,19 +707,19 @@ namespace PridaRen
             {
                 if (zOrder)
                 {
-                    decimal cumul = (decimal)(dt.Rows[0][field] ?? 0);
+                    decimal cumul = Convert.ToDecimal(General.Isnull(dt.Rows[0][field], 0));
                     for (int i = dt.Rows.Count - 1; !(i < 0); i--)
                     {
-                        cumul += (decimal)(dt.Rows[i][originField, DataRowVersion.Original] ?? 0);
+                        cumul += Convert.ToDecimal(General.Isnull(dt.Rows[i][originField, DataRowVersion.Original], 0));
                         dt.Rows[i][field] = cumul;
                     }
                 }
                 else
                 {
-                    decimal cumul = (decimal)(dt.Rows[0][field] ?? 0);
+                    decimal cumul = Convert.ToDecimal(General.Isnull(dt.Rows[0][field], 0));
                     for (int i = 0; i < dt.Rows.Count; i++)
                     {
-                        cumul += (decimal)(dt.Rows[i][originField, DataRowVersion.Original] ?? 0);
+                        cumul += Convert.ToDecimal(General.Isnull(dt.Rows[i][originField, DataRowVersion.Original], 0));
                         dt.Rows[i][field] = cumul;
                     }
                 }
@@ -844,7 +848,7 @@ namespace PridaRen
         /// <returns>La date du serveur ou Date du jour si le serveur n'est pas accessible</returns>
         public DateTime GetDate()
         {
-            return (DateTime?)GetDataScalar("SELECT GETDATE()") ?? DateTime.Now;
+            return GetDataScalar("SELECT GETDATE()") as DateTime? ?? DateTime.Now;
         }
 
 
@@ -872,7 +876,7 @@ namespace PridaRen
         /// </summary>
         public bool SQLNotificationIsActive()
         {
-            return (bool?)GetDataScalar("SELECT IS_BROKER_ENABLED FROM SYS.DATABASES WHERE NAME = '" + (Database ?? "").Replace("'", "''") + "'") ?? false;
+            return GetDataScalar("SELECT IS_BROKER_ENABLED FROM SYS.DATABASES WHERE NAME = '" + (Database ?? "").Replace("'", "''") + "'") as bool? ?? false;
         }        
 
 
@@ -894,8 +898,9 @@ namespace PridaRen
                     while (sql.IndexOf(Delim) > 0)
                     {
                         ExecuteQuery(sql[..sql.IndexOf(Delim)]);
-                        sql = sql[(sql.IndexOf(Delim) + 6)..];
+                        sql = sql[(sql.IndexOf(Delim) + Delim.Length)..];
                     }
+                    ExecuteQuery(sql);
                     ExecuteQuery("EXEC Sys_Security");
                 }
             }
@@ -920,7 +925,7 @@ namespace PridaRen
             if (General.CompilResult.TryGetValue(function, out object? v)) return v;
 
             string sql = function;
-            if (!fl.StartsWith("select") || fl.StartsWith("exec "))
+            if (!fl.StartsWith("select") && !fl.StartsWith("exec"))
             {
                 if (fl.StartsWith("iif") || fl.StartsWith("case")) sql = "SELECT (" + sql + ")";
                 else sql = boolResult ? "SELECT CONVERT(Bit, IIF(" + sql + ", 1, 0))" : "SELECT (" + sql + ")";
@@ -946,7 +951,7 @@ namespace PridaRen
         {
             try
             {
-                HttpClient httpClient = new HttpClient { Timeout = new TimeSpan(0, 0, ApiTimeOut / 1000) };
+                using HttpClient httpClient = new HttpClient { Timeout = ApiTimeOut > 0 ? TimeSpan.FromMilliseconds(ApiTimeOut) : Timeout.InfiniteTimeSpan };
                 var values = new Dictionary<string, string>
                 {
                     { "key", ApiKey ?? "" },

@@ -150,8 +150,9 @@ class Handler(IMauiContext context) : IElementHandler
     public void DisconnectHandler() { }
 }
 
-/// <summary>What the phone's system does for the app: open a file it was handed, move the cursor, and
-/// answer permission checks and requests as a user who allows them.</summary>
+/// <summary>What the phone's system does for the app: open a file it was handed, move the cursor,
+/// answer permission checks and requests as a user who allows them, and show an alert (printed, then
+/// closed with its button).</summary>
 static class PhoneSystem
 {
     public static VisualElement? Focused;
@@ -163,6 +164,15 @@ static class PhoneSystem
         harmony.Patch(AccessTools.Method(typeof(VisualElement), nameof(VisualElement.Focus)), new HarmonyMethod(typeof(PhoneSystem), nameof(Focus)));
         foreach (string ask in new[] { "CheckStatusAsync", "RequestAsync" })
             harmony.Patch(AccessTools.Method(typeof(Permissions.BasePlatformPermission), ask), new HarmonyMethod(typeof(PhoneSystem), nameof(Granted)));
+        harmony.Patch(AccessTools.Method(typeof(Page), nameof(Page.DisplayAlertAsync), [typeof(string), typeof(string), typeof(string), typeof(string), typeof(FlowDirection)]),
+            new HarmonyMethod(typeof(PhoneSystem), nameof(Alert)));
+    }
+
+    static bool Alert(string title, string message, string cancel, ref Task<bool> __result)
+    {
+        Console.WriteLine($"(alert) {title}: {message} [{cancel}]");
+        __result = Task.FromResult(false);
+        return false;
     }
 
     static bool Granted(ref Task<PermissionStatus> __result)

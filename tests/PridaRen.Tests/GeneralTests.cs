@@ -1,6 +1,10 @@
 using System.Data;
 using System.Data.SqlTypes;
 using System.Drawing;
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -8,6 +12,10 @@ namespace PridaRen.Tests;
 
 public class GeneralTests
 {
+    /// <summary>The data key that PridaRen reads from its setting, for this test run.</summary>
+    [ModuleInitializer]
+    internal static void SetTheCryptKey() => Environment.SetEnvironmentVariable("PRIDAREN_CRYPTKEY", "test-key-of-thirty-two-bytes-abc");
+
     static DataRow Row(string table, params (string Name, object Value)[] columns)
     {
         DataTable dt = new(table);
@@ -63,6 +71,9 @@ public class GeneralTests
         Assert.Equal("Server=x;Password=p", General.Decrypt(crypted));
         Assert.Equal("", General.Crypt(""));
         Assert.Null(General.Decrypt(Convert.ToBase64String(new byte[16])));
+        using Aes aes = Aes.Create();
+        aes.Key = Encoding.UTF8.GetBytes(Environment.GetEnvironmentVariable("PRIDAREN_CRYPTKEY")!);
+        Assert.Equal(Convert.ToBase64String(aes.EncryptEcb("x"u8, PaddingMode.PKCS7)), General.Crypt("x"));
     }
 
     [Fact]
@@ -140,7 +151,7 @@ public class GeneralTests
     public void TypesValuesForSql()
     {
         Guid id = Guid.NewGuid();
-        DataRow dr = Row("T", ("NOM", "O'Brien"), ("SECRET", "s"), ("N", 5), ("ID", id), ("VIDE", DBNull.Value), ("B", true));
+        DataRow dr = Row("T", ("NOM", "O'Brien"), ("SECRET", "s"), ("N", 5), ("ID", id), ("VIDE", DBNull.Value), ("B", true), ("D", 2.5));
         DataColumnCollection c = dr.Table.Columns;
         c["SECRET"]!.ExtendedProperties.Add("aes-256", true);
         Assert.Equal(new SqlString("O'Brien"), General.GetSQLType(dr, c["NOM"]!));
@@ -152,8 +163,14 @@ public class GeneralTests
         Assert.Equal(SqlGuid.Null, General.GetGuid(null!));
         Assert.Equal("'x'", General.ProtoTypedata(null, "x"));
         Assert.Equal(" = 5", General.ProtoTypedata(c["N"], 5));
-        Assert.Equal(" = True", General.ProtoTypedata(c["B"], true));
+        Assert.Equal(" = 1", General.ProtoTypedata(c["B"], true));
+        Assert.Equal(" = 0", General.ProtoTypedata(c["N"], DBNull.Value));
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new("fr-FR");
+        try { Assert.Equal(" = 2.5", General.ProtoTypedata(c["D"], 2.5)); }
+        finally { CultureInfo.CurrentCulture = culture; }
         Assert.Equal(" = 'O''Brien'", General.ProtoTypedata(c["NOM"], "O'Brien"));
+        Assert.Equal(" = ''", General.ProtoTypedata(c["NOM"], null));
         Assert.Equal("LIKE 'O''B%'", General.ProtoTypedata(c["NOM"], "O'B", true));
         Assert.True(General.ColumnIsNumeric(c["N"]!));
         Assert.False(General.ColumnIsNumeric(c["NOM"]!));

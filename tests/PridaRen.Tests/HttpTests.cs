@@ -46,7 +46,7 @@ public class HttpTests
     {
         using Listener listener = new() { Status = 500 };
         Assert.Equal("ERR:Erreur de communication", await Http.CallApi(listener.Url, "", new() { ["key"] = "k" }));
-        Assert.StartsWith("ERR:", await Http.CallApi(listener.Url, "", new() { ["key"] = "k" }, 999));
+        Assert.StartsWith("ERR:", await Http.CallApi("http://127.0.0.1:1/", "", new() { ["key"] = "k" }));
     }
 
     [Fact]
@@ -79,7 +79,26 @@ public class HttpTests
         Assert.Equal("refusé", Http.HttpPost(listener.Url, "{\"a\":1}", "jeton"));
         Assert.Equal("{\"a\":1}", listener.LastBody);
         Assert.Equal("Sq jeton", listener.LastAuthorization);
-        Assert.False(string.IsNullOrEmpty(await Http.HttpPostString("http://127.0.0.1:1/", "", "jeton")));
+        Assert.StartsWith("ERR:", await Http.HttpPostString("http://127.0.0.1:1/", "", "jeton"));
+    }
+
+    /// <summary>A UI thread's context: what is posted to it waits for that thread, which is blocked in the call.</summary>
+    sealed class BlockedUiThread : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
+    [Fact]
+    public async Task PostReturnsWhenCalledFromAUiThread()
+    {
+        using Listener listener = new();
+        Task<string> post = Task.Run(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedUiThread());
+            return Http.HttpPost(listener.Url, "{}", "jeton");
+        });
+        Assert.Same(post, await Task.WhenAny(post, Task.Delay(10000)));
+        Assert.Equal("réponse", await post);
     }
 
     [Fact]

@@ -27,6 +27,17 @@ public class PolyDataApiTests
         Assert.Equal(0, pold.GetDataQuery("SELECT * FROM DEPOT WHERE DEPOT = 'ZZZ'")!.Rows.Count);
     }
 
+    [Fact]
+    public void ATimeoutOfZeroOrUnderASecondStillQueries()
+    {
+        foreach (int timeout in new[] { 0, 500 })
+        {
+            PolyData pold = new(Url, Key, timeout);
+            Assert.Equal("soltedex", pold.Username);
+            Assert.Equal(2, pold.GetDataQuery("SELECT DEPOT FROM DEPOT")!.Rows.Count);
+        }
+    }
+
     [Theory]
     [InlineData(Url, "mauvaise-clé")]
     [InlineData("http://127.0.0.1:1/", Key)]

@@ -29,6 +29,8 @@ public class PolyDataDirectTests
         Assert.Throws<Exception>(() => pold.GetDataScalar("SELECT 3", throwException: true));
         Assert.Equal(-2, pold.ExecuteQuery("DELETE T"));
         Assert.Null(pold.GetDataQuery("SELECT * FROM T"));
+        Assert.True((DateTime.Now - pold.GetDate()).Duration() < TimeSpan.FromMinutes(1));
+        Assert.Equal("", pold.StartNotification());
         Assert.Equal("Répertoire de Sauvegarde non déterminé.", General.CopyBaseSQL("127.0.0.1,1;Connect Timeout=1", "BASE", "pw"));
     }
 
@@ -44,6 +46,35 @@ public class PolyDataDirectTests
         Assert.Equal(PolyData.SaveResponse.Detached, pold.SaveDataRow(dt.NewRow()));
         Assert.Equal(PolyData.SaveResponse.NoTableMain, pold.SaveDataRow(dt.Rows.Add("x"), true));
         Assert.NotNull(warning);
+    }
+
+    [Fact]
+    public void SaveDataRowReportsARowItCouldNotSave()
+    {
+        PolyData pold = new(Closed);
+        DataTable main = new("ET_GLOBAL");
+        main.Columns.Add("ID", typeof(int));
+        main.Columns.Add("TYPE");
+        main.Columns.Add("TYPE_CORBEILLE");
+        main.Columns.Add("REF_INTERNE");
+        main.PrimaryKey = [main.Columns["ID"]!];
+        DataTable dt = main.Clone();
+        dt.ExtendedProperties.Add("TableMain", main);
+        DataRow untyped = dt.Rows.Add(1, null, null, "R1");
+        DataRow unchanged = dt.Rows.Add(2, "Devis", null, "R2");
+        dt.AcceptChanges();
+        untyped.Delete();
+        Assert.Equal(PolyData.SaveResponse.SQLError, pold.SaveDataRow(untyped));
+        Assert.Equal(DataRowState.Unchanged, untyped.RowState);
+        unchanged["TYPE"] = "Devis";
+        Assert.Equal(PolyData.SaveResponse.UnChanged, pold.SaveDataRow(unchanged));
+        Assert.Equal(PolyData.SaveResponse.SQLError, pold.SaveDataRow(dt.Rows.Add(3, "Devis", null, "R3")));
+        DataTable withoutType = new("ET_GLOBAL");
+        withoutType.Columns.Add("ID", typeof(int));
+        withoutType.ExtendedProperties.Add("TableMain", main);
+        withoutType.Rows.Add(4).AcceptChanges();
+        withoutType.Rows[0].Delete();
+        Assert.Equal(PolyData.SaveResponse.SQLError, pold.SaveDataRow(withoutType.Rows[0]));
     }
 
     [Fact]

@@ -81,6 +81,8 @@ public class Flash2Tests
         Assert.Contains("OK:Vis 4x40 [Green]\n", screens[6]);
         Assert.Contains("OK:Article A100 : 3 enregistré [Green]\n", screens[8]);
         Assert.Contains("ATT:Sans stock : Ecrou M8 [Orange]\n", screens[10]);
+        screens = phone.Run(Open, "pick 3 Reception Colis", "type 5 COL7", "enter 5", "tap 2", "show A100");
+        Assert.Contains("(alert) Séquoia Mobility: ", screens[6]);
     }
 
     [Fact]
