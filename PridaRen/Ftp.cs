@@ -19,10 +19,10 @@ namespace PridaRen
                 ftp = GetValidFtpName(ftp);
                 string searchextension = ftp[(ftp.LastIndexOf("/") + 1)..].Split(".")[^1];
                 string ret = "";
-                using FtpClient FTPDireForwardContent = GetNewFtpClient(ftp, user, password);
-                FTPDireForwardContent.Connect();
+                using FtpClient ftpClient = GetNewFtpClient(ftp, user, password);
+                ftpClient.Connect();
 
-                foreach (FtpListItem f in FTPDireForwardContent.GetListing($"{ftp[(ftp.IndexOf("/") + 1)..ftp.LastIndexOf("/")]}/"))
+                foreach (FtpListItem f in ftpClient.GetListing($"{ftp[(ftp.IndexOf("/") + 1)..ftp.LastIndexOf("/")]}/"))
                 {
                     // The extension match ignores case, and "*" matches every entry.
                     if (f.Name.EndsWith(searchextension, System.StringComparison.OrdinalIgnoreCase) || searchextension == "*")
@@ -33,7 +33,7 @@ namespace PridaRen
                     }
                 }
 
-                FTPDireForwardContent.Disconnect();
+                ftpClient.Disconnect();
                 // Removes the trailing newline.
                 if (ret.Length > 0)
                     ret = ret[0..(ret.Length - System.Environment.NewLine.Length)];
@@ -57,12 +57,12 @@ namespace PridaRen
             try
             {
                 ftp = GetValidFtpName(ftp);
-                using FtpClient FTPDireForwardContent = GetNewFtpClient(ftp, user, password);
-                FTPDireForwardContent.Connect();
+                using FtpClient ftpClient = GetNewFtpClient(ftp, user, password);
+                ftpClient.Connect();
                 // The path after the first slash, relative to the host, is deleted; any exception,
                 // including a failed connection, yields false.
-                FTPDireForwardContent.DeleteFile(ftp[(ftp.IndexOf("/") + 1)..]);
-                FTPDireForwardContent.Disconnect();
+                ftpClient.DeleteFile(ftp[(ftp.IndexOf("/") + 1)..]);
+                ftpClient.Disconnect();
                 return true;
             }
             catch 

@@ -58,7 +58,7 @@ namespace PridaRen
         /// <summary>
         /// Site des qrcode
         /// </summary>
-        private static string qRCodeSite = "";
+        private static string qrCodeSite = "";
         /// <summary>
         /// Clef de cryptage des données (32 caractères), lue dans la variable d'environnement PRIDAREN_CRYPTKEY
         /// </summary>
@@ -119,7 +119,7 @@ namespace PridaRen
         /// <summary>
         /// Site des QRCode
         /// </summary>
-        public static string QRCodeSite { get => qRCodeSite; set => qRCodeSite = value; }
+        public static string QRCodeSite { get => qrCodeSite; set => qrCodeSite = value; }
         /// <summary>
         /// Retourne la version de l'application
         /// </summary>
@@ -231,19 +231,19 @@ namespace PridaRen
 
         private static string RaGetValue(string search, List<DataRow> drs, bool doubleCot = false)
         {
-            string[] tablename = search.Split(';')[0].Split(".");
-            string fieldname = tablename.Length == 2 ? tablename[0] : "";
-            string name = tablename.Length == 2 ? tablename[1] : tablename[0];
-            string forma = "";
+            string[] parts = search.Split(';')[0].Split(".");
+            string tablename = parts.Length == 2 ? parts[0] : "";
+            string name = parts.Length == 2 ? parts[1] : parts[0];
+            string format = "";
             if (search.Contains(';'))
-                forma = search.Split(";")[1];
+                format = search.Split(";")[1];
             bool endCot = name.EndsWith("$");
             if (endCot) name = name[..^1];
             string value = search;
             string list = "";
             foreach (DataRow dr in drs)
             {
-                if ((dr.Table.TableName == fieldname || fieldname == "") && dr.Table.Columns.Contains(name))
+                if ((dr.Table.TableName == tablename || tablename == "") && dr.Table.Columns.Contains(name))
                 {
                     DataColumn dc = dr.Table.Columns[name];
                     if (dc != null)
@@ -261,16 +261,16 @@ namespace PridaRen
                         {
 
                             value = dr[name].ToString() ?? "";
-                            if (forma.ToUpper() == "N*")
+                            if (format.ToUpper() == "N*")
                             {
                                 value = NumberWithoutRightZero(value);
-                                forma = "";
+                                format = "";
                             }
-                            if (IsNumeric(value) && forma != "")
-                                value = double.Parse(value).ToString(forma);
+                            if (IsNumeric(value) && format != "")
+                                value = double.Parse(value).ToString(format);
                             else
                                 if (dc.DataType.ToString() == "System.DateTime")
-                                value = DateTime.Parse(value).ToString(forma);
+                                value = DateTime.Parse(value).ToString(format);
                         }
                         if (doubleCot && !value.StartsWith(RTFStart))
                         {
@@ -339,10 +339,10 @@ namespace PridaRen
             aes.Key = Encoding.UTF8.GetBytes(Cryptkey);
             aes.Mode = CipherMode.ECB;
             ICryptoTransform cryptoTransform = aes.CreateDecryptor();
-            byte[] hexbytes = Convert.FromBase64String(input);
+            byte[] bytes = Convert.FromBase64String(input);
             try
             {
-                return Encoding.UTF8.GetString(cryptoTransform.TransformFinalBlock(hexbytes, 0, hexbytes.Length));
+                return Encoding.UTF8.GetString(cryptoTransform.TransformFinalBlock(bytes, 0, bytes.Length));
             }
             catch
             {

@@ -301,22 +301,22 @@ namespace PridaRen
 
                         if (tableMain != "")
                         {
-                            DataTable me = GetDataQuery("SELECT * FROM [" + tableMain + "]", "", false,
+                            DataTable tableMainSchema = GetDataQuery("SELECT * FROM [" + tableMain + "]", "", false,
                                 false, false, null, 240, true)!;
 
-                            if (me != null)
+                            if (tableMainSchema != null)
                             {
-                                dt.ExtendedProperties.Add("TableMain", me);
+                                dt.ExtendedProperties.Add("TableMain", tableMainSchema);
                                 foreach (DataColumn dc in dt.Columns)
                                 {
-                                    if (!me.Columns.Contains(dc.ColumnName)) dc.AllowDBNull = true;
+                                    if (!tableMainSchema.Columns.Contains(dc.ColumnName)) dc.AllowDBNull = true;
                                 }
 
                                 if (dt.PrimaryKey.Length == 0)
                                     try
                                     {
                                         List<DataColumn> dcl = new();
-                                        foreach (DataColumn dc in me.PrimaryKey)
+                                        foreach (DataColumn dc in tableMainSchema.PrimaryKey)
                                         {
                                             dcl.Add(dt.Columns[dc.ColumnName] ?? new DataColumn());
                                         }

@@ -28,9 +28,9 @@ public partial class Flash : ContentPage
         GT.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
         GT.ColumnDefinitions.Add(new ColumnDefinition { Width = 64 });
 
-        ImageButton IMB_AZ = new() { Source = "logo.png", WidthRequest = 54, HeightRequest = 54 };
-        IMB_AZ.Clicked += BtnReturn_Clicked;
-        GT.Add(IMB_AZ);
+        ImageButton BtnReturn = new() { Source = "logo.png", WidthRequest = 54, HeightRequest = 54 };
+        BtnReturn.Clicked += BtnReturn_Clicked;
+        GT.Add(BtnReturn);
         Label La1 = new() { Text = "Séquoia Flash", FontSize = GF.FontSizeTitle, Margin = Thi, VerticalOptions = LayoutOptions.Center, HorizontalOptions = LayoutOptions.Center };
         GT.Add(La1, 1, 0);
         Button B1 = new() { Text = "Scan", TextColor = Colors.Red, BackgroundColor = BackgroundColor };

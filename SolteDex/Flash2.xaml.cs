@@ -324,15 +324,15 @@ namespace SolteDex
 
         public static String SQLReplaceOtherValue(String sql, DataTable dt)
         {
-            Regex regex1 = new Regex(@"\{[^}]*\}");
-            foreach (Match m1 in regex1.Matches(sql).Cast<Match>())
+            Regex regex = new Regex(@"\{[^}]*\}");
+            foreach (Match match in regex.Matches(sql).Cast<Match>())
             {
-                DataRow[] dr1 = dt.Select("VALEUR = '" + m1.Value.Replace("{", "").Replace("}", "") + "'");
-                if (dr1.Length==0)
+                DataRow[] rows = dt.Select("VALEUR = '" + match.Value.Replace("{", "").Replace("}", "") + "'");
+                if (rows.Length==0)
                     continue;
-                if (dr1[0][Obj].GetType() == typeof(LandevikEntry))
+                if (rows[0][Obj].GetType() == typeof(LandevikEntry))
                 {
-                    sql = sql.Replace(m1.Value, ((LandevikEntry)dr1[0][Obj]).Entry.Text?.Replace("'", "''"));
+                    sql = sql.Replace(match.Value, ((LandevikEntry)rows[0][Obj]).Entry.Text?.Replace("'", "''"));
                 }
             }
             return sql;
