@@ -295,17 +295,14 @@ namespace PridaRen
         /// <returns>Valeur avec les 0 à droite trimés</returns>
         public static string NumberWithoutRightZero(string value)
         {
-            string last;
             while (value.EndsWith("0") && (value.Contains('.') || value.Contains(',')))
             {
-                last = value;
-                value = last[..^1];
+                value = value[..^1];
             }
 
             if (value.EndsWith(".") || value.EndsWith(","))
             {
-                last = value;
-                value = last[0..^1];
+                value = value[0..^1];
             }
 
             return value;
@@ -789,7 +786,7 @@ namespace PridaRen
         public static bool ColumnIsNumeric(DataColumn dc)
         {
             if (dc == null) return false;
-            return dc.DataType.ToString().StartsWith("System.Int") || dc.DataType == typeof(short) || dc.DataType == typeof(float) || dc.DataType == typeof(double) || dc.DataType == typeof(float) || dc.DataType == typeof(decimal);
+            return dc.DataType.ToString().StartsWith("System.Int") || dc.DataType == typeof(short) || dc.DataType == typeof(float) || dc.DataType == typeof(double) || dc.DataType == typeof(decimal);
         }
         /// <summary>
         /// Crée le répertoire ./Temp

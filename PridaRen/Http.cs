@@ -21,8 +21,7 @@ namespace PridaRen
         {
             // Blocks the calling thread until the download completes; a failed request yields null
             // rather than an exception.
-            Task<byte[]> HttpResponse = HttpGetBytes(url);
-            return HttpResponse.Result;
+            return HttpGetBytes(url).Result;
         }
 
         /// <summary>
@@ -34,8 +33,7 @@ namespace PridaRen
         {
             // Blocks on the async call; the result is null when the url is empty or the request
             // fails.
-            Task<string> HttpResponse = HttpGetString(url, AccessToken);
-            return HttpResponse.Result;
+            return HttpGetString(url, AccessToken).Result;
         }
 
         /// <summary>
@@ -48,8 +46,7 @@ namespace PridaRen
         {
             // Blocks on the async post and returns either the response body or "ERR:" and the message
             // of a request exception.
-            Task<string> HttpResponse = HttpPostString(url, data, AccessToken);
-            return HttpResponse.Result;
+            return HttpPostString(url, data, AccessToken).Result;
         }
 
         /// <summary>
@@ -155,11 +152,9 @@ namespace PridaRen
         /// <returns></returns>
         public static string GetDataScalarFromLandevikApi(string apiUrl, string connectionString, System.Collections.Generic.Dictionary<string, string> keyValues, int timeOut = 5000)
         {
-            Task<string> rp = CallApi(apiUrl, connectionString, keyValues, timeOut);
-            string s = rp.Result;
             // CallApi reports failures as text starting with "ERR:", which is returned as is; the
             // fallback to an empty string covers only a null result.
-            return s ?? "";
+            return CallApi(apiUrl, connectionString, keyValues, timeOut).Result ?? "";
         }
 
         /// <summary>
@@ -224,8 +219,7 @@ namespace PridaRen
                 // A non-success status returns a generic "ERR:" message without reading the body.
                 if (rp.IsSuccessStatusCode)
                 {
-                    var responseBody = await rp.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    return responseBody;
+                    return await rp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
                 else
                     return "ERR:Erreur de communication";

@@ -187,7 +187,6 @@ namespace PridaRen
             }
             SqlDependency sqldep = (SqlDependency)sender!;
             sqldep.OnChange -= new OnChangeEventHandler(OnDependencyChange);
-            sqldep = null!;
             StartNotification();
         }
 
@@ -285,7 +284,7 @@ namespace PridaRen
                 try
                 {
                     tableMain ??= "";
-                    DataTable? dt = (_dt ?? new(tableMain));
+                    DataTable? dt = _dt ?? new(tableMain);
                     SqlConnection cnx = new(ConnectionString);
                     SqlCommand cmd = new(sql, cnx) { CommandTimeout = timeOut };
                     SqlDataAdapter da = new(cmd);
@@ -701,7 +700,6 @@ namespace PridaRen
         {
             if (!dt.Columns.Contains(originField)) return;
             if (!DataColumnIsNumeric(dt.Columns[originField])) return;
-            if (!DataColumnIsNumeric(dt.Columns[originField])) return;
 
             try
             {
@@ -735,13 +733,13 @@ namespace PridaRen
         /// <param name="dc">Datacolumn</param>
         public static bool DataColumnIsNumeric(DataColumn dc)
         {
-            return (dc == null) ? false : (dc.DataType == typeof(Single) ||
+            return dc != null && (dc.DataType == typeof(Single) ||
                     dc.DataType == typeof(Double) ||
                     dc.DataType == typeof(Decimal) ||
                     dc.DataType == typeof(Byte) ||
                     dc.DataType == typeof(short) ||
                     dc.DataType == typeof(int) ||
-                    dc.DataType == typeof(Int64)) ? true : false;
+                    dc.DataType == typeof(Int64));
         }
 
 
@@ -963,8 +961,7 @@ namespace PridaRen
                 var rp = await httpClient.PostAsync(ApiUrl, content).ConfigureAwait(false);
                 if (rp.IsSuccessStatusCode)
                 {
-                    string responseBody = await rp.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    return responseBody;
+                    return await rp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
                 return "ERR:Erreur de communication";
             }
@@ -977,7 +974,7 @@ namespace PridaRen
         internal static bool IsTrivialEquality(string fl)
         {
             string[] values = fl.Split('=');
-            return (values.Length == 2 ? values[0].Trim() == values[1].Trim() : false);
+            return values.Length == 2 && values[0].Trim() == values[1].Trim();
         }
     }
 }

@@ -313,14 +313,9 @@ public partial class Flash : ContentPage
         {
             FileResult Photo = await MediaPicker.Default.CapturePhotoAsync();
             if(Photo != null) {
-                if (Photo != null)
-                {
-                    using var Stream=await Photo.OpenReadAsync();
-                    byte[] bytes = GetBytesFromStream(Stream);
-                    img.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
-                    var ImageSourceConverter =new ImageSourceConverter();
-
-                }
+                using var Stream=await Photo.OpenReadAsync();
+                byte[] bytes = GetBytesFromStream(Stream);
+                img.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
             }
         }
         catch (Exception ex)
@@ -350,7 +345,7 @@ internal class FlashEntry : Entry
             Suggestions = new ObservableCollection<string>();
             CV_Suggestions = new CollectionView { SelectionMode = SelectionMode.Single };
             CV_Suggestions.SelectionChanged += CV_Suggestions_SelectionChanged;
-            Unfocused += FlashEntry_Unfocused; ;
+            Unfocused += FlashEntry_Unfocused;
             Completed+=FlashEntry_Completed;
             TextChanged += FlashEntry_TextChanged;
             if (!SqlSuggestions.Contains('{')) { LoadSuggestions(); }

@@ -73,7 +73,7 @@ namespace SolteDex
         {
             Vsl.Children.Clear();
             GF.StopEvt = true;
-            string vFlash = ((string)PicFlash.SelectedItem);
+            string vFlash = (string)PicFlash.SelectedItem;
             if (vFlash == null)
                 return;
             Dt = GF.Pold.GetDataQuery($"SELECT * FROM SYS_LISTE WHERE SYS_LISTE = 'Flash_{vFlash.Replace(" ", "_")}' ORDER BY CODIFICATION");
@@ -154,9 +154,9 @@ namespace SolteDex
         private void LandevikEntry_TextCompleted(LandevikEntry landevikEntry)
         {
             if (GF.StopEvt) return;
-            Label lM = ((Label)landevikEntry.Tag[0]);
-            Label lIp = ((Label)landevikEntry.Tag[1]);
-            DataRow dr = ((DataRow)landevikEntry.Tag[2]);
+            Label lM = (Label)landevikEntry.Tag[0];
+            Label lIp = (Label)landevikEntry.Tag[1];
+            DataRow dr = (DataRow)landevikEntry.Tag[2];
             Entry et = landevikEntry.Entry;
             GF.StopEvt = true;
             if (et.Keyboard == Keyboard.Numeric)

@@ -139,7 +139,7 @@ namespace SolteDex
             try
             {
                 // Any failure, such as an empty selection, is swallowed by the catch.
-                Entry.Text = ((Item)(e.CurrentSelection)[0]).Title;
+                Entry.Text = ((Item)e.CurrentSelection[0]).Title;
                 // Set around the call so Entry_Completed keeps the chosen title instead of the
                 // first suggestion.
                 EntryIsListSelection = true;
@@ -171,7 +171,6 @@ namespace SolteDex
         {
             Items = new List<Item>();
 
-            var I = 0;
             Item t;
             foreach (DataRow dr in dataTable.Rows)
             {
@@ -205,7 +204,6 @@ namespace SolteDex
                 }
 
                 Items.Add(t);
-                I++;
             }
 
             return Items;

@@ -26,8 +26,8 @@ public partial class MainPage : ContentPage
 		Window.Width = WidthRequest;
 		Window.Height = HeightRequest;
 		Window.Title = "Séquoia Mobility";
-		Window.X = (double)50;
-		Window.Y = (double)50;
+		Window.X = 50;
+		Window.Y = 50;
 	}
 
 	private void ContentPage_NavigatedTo(object? sender, NavigatedToEventArgs e)
