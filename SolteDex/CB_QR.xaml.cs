@@ -42,26 +42,26 @@ public partial class CB_QR : ContentPage
         cb.CameraLocation = CameraLocation.Rear;
         SL.Children.Add(cb);
 
-        var CbC = new TaskCompletionSource<string>();
+        var firstDetection = new TaskCompletionSource<string>();
 
         cb.BarcodesDetected += (sender, e) =>
         {
             // A later detection leaves the collected values alone while the subscriber reads them.
-            if (CbC.Task.IsCompleted) return;
+            if (firstDetection.Task.IsCompleted) return;
             try
             {
                 // On a trouvé des codes bar
-                foreach (var Cb in e.Results)
+                foreach (var barcode in e.Results)
                 {
-                    result.Add(Cb.Value);
+                    result.Add(barcode.Value);
                 }
-                CbC.SetResult("");
+                firstDetection.SetResult("");
             }
             catch { }
         };
 
         // The progress label and indicator appear only after the first detection.
-        await CbC.Task;
+        await firstDetection.Task;
 
         // On sort du mode scan
         try
